@@ -2,7 +2,6 @@ using System.IO.Ports;
 using SpotManager.Logging;
 using SelraLin;
 using SelraLin.Com;
-using SelraLin.IO;
 
 namespace SelraLin.Serial
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using SpotManager.Base;
 using SpotManager.Logging;
 using SpotManager.Security;
 

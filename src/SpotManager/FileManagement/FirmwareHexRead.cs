@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using SpotManager.Base;
 using SpotManager.Logging;
 using SpotManager.Security;
 using static SelraLin.Utils;

@@ -50,8 +50,8 @@ namespace SpotManager.Logging
         /// Created lazily on first use; the constructor creates the log folder.
         /// </summary>
         public static Log Instance { get { return instance ?? (instance = new Log()); } }
-        public string LogFilePath => Path.GetTempPath() + "TORBEBEX\\";
-        public string LogFileName => Path.GetTempPath() + "TORBEBEX\\" + appName;
+        public string LogFilePath => Path.GetTempPath() + "TORBEBEX" + Path.DirectorySeparatorChar;
+        public string LogFileName => LogFilePath + appName;
 
         /// <summary>
         /// Fire-and-forget: callers do not wait, and each entry runs on its own task. Entries may

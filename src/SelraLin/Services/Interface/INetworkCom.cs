@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using SelraLin.Services.Data;
-using SelraLin.Exceptions;
 
 
 namespace SelraLin.Services.Interface

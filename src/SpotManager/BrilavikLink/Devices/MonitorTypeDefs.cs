@@ -38,7 +38,7 @@ namespace SpotManager.BrilavikLink.Devices
 		public int Advanced { get; set; }
 
 		[DefaultValue(-1), XmlAttribute("Round")]
-		public int Round { get; set; }
+		public int Round { get; set; } = -1;
 
 		[XmlAttribute("BitmapPrefix")]
 		public string BitmapPrefix { get; set; }

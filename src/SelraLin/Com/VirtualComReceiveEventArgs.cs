@@ -1,0 +1,14 @@
+using SpotManager.Com;
+
+namespace SelraLin.Com
+{
+    /// <summary>
+    /// The data of a virtual port's receive event: ComReceiveEventArgs under another name.
+    /// </summary>
+    public class VirtualComReceiveEventArgs : ComReceiveEventArgs
+    {
+        public VirtualComReceiveEventArgs( string text ) : base( text )
+        {
+        }
+    }
+}
