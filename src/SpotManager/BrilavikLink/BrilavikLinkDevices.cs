@@ -639,7 +639,7 @@ namespace SpotManager.BrilavikLink
             return null;
         }
 
-        public static decimal ReadIntFromByteArray(byte[] data, int startIndex, int bytes, bool littleEndian)
+        public static UInt64 ReadIntFromByteArray(byte[] data, int startIndex, int bytes, bool littleEndian)
         {
             int lastByte = bytes - 1;
 
@@ -679,10 +679,10 @@ namespace SpotManager.BrilavikLink
 
             for (int i = 0; i < bytes; i++)
             {
-                // The value is cast to int before shifting, so at most the low 32 bits reach the
-                // output, and any fraction is truncated. For a 2-byte write of 0x1234, little
-                // endian gives {0x34, 0x12}.
-                returnArray[littleEndian ? i : lastByte - i] = (byte)( ((int)data) >> (i*8) );
+                // The value is cast to long before shifting, so a uint above int.MaxValue fits,
+                // and any fraction is truncated. For a 2-byte write of 0x1234, little endian gives
+                // {0x34, 0x12}.
+                returnArray[littleEndian ? i : lastByte - i] = (byte)( ((long)data) >> (i*8) );
             }
 
             return returnArray;
@@ -702,7 +702,7 @@ namespace SpotManager.BrilavikLink
 
                 // This writes into the caller's list in place. Every slot from start to
                 // start+bytes-1 must already exist, or the indexer throws.
-                data[start+(littleEndian ? i : lastByte - i)] = (byte)(((int)val) >> (i * 8));
+                data[start+(littleEndian ? i : lastByte - i)] = (byte)(((long)val) >> (i * 8));
             }
 
             return true;
@@ -786,11 +786,11 @@ namespace SpotManager.BrilavikLink
 
         public static byte[] ConvertArrayByType(decimal data, string type, bool littleEndian = true)
         {
-            // An sbyte value is cast straight to byte, so -1 is stored as 0xFF. The reader turns
-            // 0xFF back into -1.
+            // An sbyte value is cast to sbyte, then byte, so -1 is stored as 0xFF. The reader
+            // turns 0xFF back into -1.
             if (type == "sbyte")
             {
-                return(new byte[] { (byte)data });
+                return(new byte[] { (byte)(sbyte)data });
             }
             else if (type == "short")
             {
