@@ -199,7 +199,7 @@ namespace SpotManager.BrilavikLink
         #region Needed for InfoProvider
 
         [XmlIgnore]
-        public virtual List<string> UnAvailableFields => new List<string>();
+        public virtual List<string> UnAvailableFields { get; } = new List<string>();
 
         [XmlIgnore]
         public virtual Image Image => new Bitmap(24, 24);
@@ -550,7 +550,8 @@ namespace SpotManager.BrilavikLink
             {
                 return;
             }
-            for (int i = 0; i < newValue.Length; i++)
+            // Each byte of a multi-byte value goes to its own slot, from index on.
+            for (int i = 0; i < newValue.Length && index < configParameters.Length; i++, index++)
             {
                 if (newValue[i] != configParameters[index])
                 {
