@@ -1,7 +1,13 @@
 namespace SelraLin
 {
+    /// <summary>
+    /// Shared helpers.
+    /// </summary>
     public static class Utils
     {
+        /// <summary>
+        /// Checksums over firmware images.
+        /// </summary>
         public static class Crc
         {
             /// <summary>

@@ -114,13 +114,15 @@ namespace SpotManager.Tests
         }
 
         [Fact]
-        public void BadOrMissingHexFileIsRefused()
+        public async Task BadOrMissingHexFileIsRefused()
         {
             string bad = Path.Combine(dir, "bad.hex");
             File.WriteAllLines(bad, new[] { ":0400000001020304F1", ":0400040001020304F0" });
 
             Assert.False(new FirmwareHexRead(64).FirmwareFileConvert(bad));
             Assert.False(new FirmwareHexRead(64).FirmwareFileConvert(Path.Combine(dir, "none.hex")));
+            Assert.False(await new FirmwareExtHexRead(64).FirmwareFileConvert(bad));
+            Assert.False(await new FirmwareExtHexRead(64).FirmwareFileConvert(Path.Combine(dir, "none.hex")));
         }
 
         [Fact]

@@ -126,9 +126,9 @@ namespace SpotManager.Tests
             {
                 if (!e.Rx)
                 {
-                    string reply = BrilavikLinkCommands.Response_Null(0x01, e.BrilavikLinkCmdFrame.SeqID, 0x999).ToString();
-                    bus.Deliver("xy" + reply.Substring(0, 7));
-                    bus.Deliver(reply.Substring(7));
+                    string text = BrilavikLinkCommands.Response_Null(0x01, e.BrilavikLinkCmdFrame.SeqID, 0x999).ToString();
+                    bus.Deliver("xy" + text.Substring(0, 7));
+                    bus.Deliver(text.Substring(7));
                 }
             };
 
@@ -145,8 +145,8 @@ namespace SpotManager.Tests
             {
                 if (!e.Rx)
                 {
-                    string reply = BrilavikLinkCommands.Response_Null(0x01, e.BrilavikLinkCmdFrame.SeqID, 0x999).ToString();
-                    bus.Deliver(reply.Substring(0, reply.Length - 2) + "0\r");
+                    string text = BrilavikLinkCommands.Response_Null(0x01, e.BrilavikLinkCmdFrame.SeqID, 0x999).ToString();
+                    bus.Deliver(text.Substring(0, text.Length - 2) + "0\r");
                 }
             };
 

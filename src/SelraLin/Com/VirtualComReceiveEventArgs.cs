@@ -7,6 +7,9 @@ namespace SelraLin.Com
     /// </summary>
     public class VirtualComReceiveEventArgs : ComReceiveEventArgs
     {
+        /// <summary>
+        /// Text received, as for ComReceiveEventArgs.
+        /// </summary>
         public VirtualComReceiveEventArgs( string text ) : base( text )
         {
         }
