@@ -54,8 +54,8 @@ namespace Stubs
                     case BrilavikLinkCommands.CmdFrame_Cmds.VersionStateReq:
                         return BrilavikLinkCommands.Response_VersionState(DeviceType, seq, DeviceID, AppState, BootVersion, AppVersion, LedTableVersion, ProtocolVersion);
                     case BrilavikLinkCommands.CmdFrame_Cmds.AddressModeSet:
-                        ParentID = (uint)((args[0] << 24) | (args[1] << 16) | (args[2] << 8) | args[3]);
-                        Address = (ushort)((args[4] << 8) | args[5]);
+                        ParentID = (uint)BrilavikLinkDevices.ReadIntFromByteArray(args, 0, 4, false);
+                        Address = (ushort)BrilavikLinkDevices.ReadIntFromByteArray(args, 4, 2, false);
                         Mode = args[6];
                         DmxFail = args[7];
                         return BrilavikLinkCommands.Response_AddressModeSet(DeviceType, seq, DeviceID);

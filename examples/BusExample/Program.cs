@@ -34,13 +34,13 @@ namespace BusExample
                 BrilavikLinkCmdFrame state = await transport.SendUnicast(BrilavikLinkCommands.Request_VersionState(device.DeviceType, device.DeviceID), module);
                 BrilavikLinkCmdFrame addressMode = await transport.SendUnicast(BrilavikLinkCommands.Request_AddressModeGet(device.DeviceType, device.DeviceID), module);
                 Console.WriteLine($"{module}: application V{state.Arguments[2]}.{state.Arguments[3]}, {(BrilavikLinkCommands.AppState)state.Arguments[6]}, " +
-                    $"address {(addressMode.Arguments[4] << 8) + addressMode.Arguments[5]}, mode {addressMode.Arguments[6]}, com quality {module.ComQuality}%");
+                    $"address {BrilavikLinkDevices.ReadIntFromByteArray(addressMode.Arguments, 4, 2, false)}, mode {addressMode.Arguments[6]}, com quality {module.ComQuality}%");
             }
 
             SimulatedLinkBus.Device spot = bus.Devices[0];
             await transport.SendUnicast(BrilavikLinkCommands.Request_AddressModeSet(spot.DeviceType, spot.DeviceID, 0, 10, 1, 0), null);
             BrilavikLinkCmdFrame readBack = await transport.SendUnicast(BrilavikLinkCommands.Request_AddressModeGet(spot.DeviceType, spot.DeviceID), null);
-            Console.WriteLine($"After AddressModeSet: address {(readBack.Arguments[4] << 8) + readBack.Arguments[5]}, mode {readBack.Arguments[6]}");
+            Console.WriteLine($"After AddressModeSet: address {BrilavikLinkDevices.ReadIntFromByteArray(readBack.Arguments, 4, 2, false)}, mode {readBack.Arguments[6]}");
 
             BrilavikLinkCmdFrame monitor = await transport.SendUnicast(BrilavikLinkCommands.Request_Monitor(spot.DeviceType, spot.DeviceID), null);
             foreach (var monitorRef in BrilavikLinkDevices.GetDeviceTypeDef(spot.DeviceType).MonitorTypes)
