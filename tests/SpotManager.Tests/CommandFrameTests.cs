@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using SelraLin.BrilavikLink;
 using SpotManager.BrilavikLink;
 using Xunit;
@@ -133,13 +134,30 @@ namespace SpotManager.Tests
         }
 
         [Fact]
-        public void ParsedDmxFrameStaysEmpty()
+        public void DmxFrameIsParsedBackAsOneSequence()
         {
-            BrilavikLinkDmxFrame parsed = BrilavikLinkCommands.CheckDmxFrame("$070D00010A141E9E");
+            BrilavikLinkSequence.Counter = 7;
+            string text = new BrilavikLinkDmxFrame(new List<BrilavikLinkDmxFrame.DmxFrameSequence>()
+            {
+                new BrilavikLinkDmxFrame.DmxFrameSequence() { Address = 0x0001, Data = new byte[] { 10, 20, 30 } },
+            }).ToString();
+            BrilavikLinkDmxFrame.SeqID = 1;
 
-            Assert.Empty(parsed.DmxFrameSequences);
-            Assert.Equal(0, parsed.Length);
-            Assert.False(parsed.IsValid);
+            BrilavikLinkDmxFrame parsed = BrilavikLinkCommands.CheckDmxFrame(text);
+
+            Assert.True(parsed.IsValid);
+            Assert.Equal(7, BrilavikLinkDmxFrame.SeqID);
+            Assert.Equal(6, parsed.Length);
+            Assert.Equal(0x0001, parsed.DmxFrameSequences.Single().Address);
+            Assert.Equal(new byte[] { 10, 20, 30 }, parsed.DmxFrameSequences.Single().Data);
+            Assert.Equal(text, parsed.ToString());
+
+            BrilavikLinkDmxFrame two = BrilavikLinkCommands.CheckDmxFrame("$070D" + "00010A141E" + "01000102030405" + "9E\r");
+            Assert.True(two.IsValid);
+            Assert.Equal(new byte[] { 10, 20, 30, 1, 0, 1, 2, 3, 4, 5 }, two.DmxFrameSequences.Single().Data);
+
+            Assert.False(BrilavikLinkCommands.CheckDmxFrame(text.Replace("0A141E", "0B141E")).IsValid);
+            Assert.False(BrilavikLinkCommands.CheckDmxFrame("$070600010A14").IsValid);
             Assert.Null(BrilavikLinkCommands.CheckDmxFrame(null));
         }
 

@@ -157,6 +157,21 @@ namespace SpotManager.Tests
     /// </summary>
     public class DeviceCatalogueFileTests : IDisposable
     {
+        /// <summary>
+        /// Device type 6 with a "byte" config of Multiplier 10 at index 0 (ref 1) and one of
+        /// Divider 10 at index 1 (ref 2).
+        /// </summary>
+        internal const string ScaledCatalogue = @"<BRILAVIKLinkDefinitions>
+  <DeviceTypes ID=""6"" Name=""Scaled"">
+    <ConfigTypeRef Index=""0"" RefID=""1"" />
+    <ConfigTypeRef Index=""1"" RefID=""2"" />
+  </DeviceTypes>
+  <ConfigTypes>
+    <ConfigType RefID=""1"" Name=""Power"" Type=""byte"" Multiplier=""10"" />
+    <ConfigType RefID=""2"" Name=""Level"" Type=""byte"" Divider=""10"" />
+  </ConfigTypes>
+</BRILAVIKLinkDefinitions>";
+
         private readonly BRILAVIKLinkDefinitions builtIn = BrilavikLinkDevices.BRILAVIKLinkDefinition;
         private readonly List<DeviceTypeDef> builtInTypes = BrilavikLinkDevices.BRILAVIKLinkDefinition.DeviceTypes;
         private readonly string dir = Path.Combine(Path.GetTempPath(), "SpotManagerTests-" + Guid.NewGuid().ToString("N"));
@@ -199,6 +214,21 @@ namespace SpotManager.Tests
             Assert.Equal("Two channel warm cold mode", BrilavikLinkDevices.GetDeviceTypeDef(0x01).ModeList[2].Name);
             Assert.Equal("3.5A", BrilavikLinkDevices.GetMonitorTypeValue(2, new byte[] { 35 }, out _));
             Assert.Equal("250mA", BrilavikLinkDevices.GetConfigTypeValue(1, new byte[] { 2 }));
+        }
+
+        [Fact]
+        public void ScaledConfigAbove255IsStoredDividedDown()
+        {
+            string path = Path.Combine(dir, "scaled.xml");
+            File.WriteAllText(path, ScaledCatalogue);
+            Assert.True(BrilavikLinkDevices.ReadDeviceTypes(path));
+            var module = new BrilavikLinkModule(BrilavikLinkDevices.GetDeviceTypeDef(0x06), 1);
+
+            Assert.Equal(new byte[] { 0x78 }, BrilavikLinkDevices.GetConfigTypeStorageValue(1, 1200));
+            module.ConfigSetByRef(1, 1200);
+
+            Assert.Equal(120, module.ConfigParameters[0]);
+            Assert.Equal(1200m, module.ConfigGetByRef(1));
         }
 
         [Fact]

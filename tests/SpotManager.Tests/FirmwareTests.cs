@@ -193,10 +193,8 @@ namespace SpotManager.Tests
             Assert.False(await reader.FirmwareFileConvert(Path.Combine(dir, "none.bin")));
         }
 
-        [Fact]
-        public async Task PackageIsDownloadedFromAnHttpAddress()
+        private static async Task<bool> ConvertServed(FirmwareExtHexRead reader, string name, byte[] content)
         {
-            byte[] package = File.ReadAllBytes(ZipFile("pkg.izu", "LUM1.hxx", Xor(File.ReadAllBytes(HexFile("plain.hex", new byte[] { 7 })))));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -208,15 +206,44 @@ namespace SpotManager.Tests
                 listener.Start();
                 Task serve = listener.GetContextAsync().ContinueWith(t =>
                 {
-                    t.Result.Response.OutputStream.Write(package, 0, package.Length);
+                    t.Result.Response.OutputStream.Write(content, 0, content.Length);
                     t.Result.Response.Close();
                 });
-                var reader = new FirmwareExtHexRead(64);
 
-                Assert.True(await reader.FirmwareFileConvert($"http://127.0.0.1:{port}/pkg.izu"));
+                bool converted = await reader.FirmwareFileConvert($"http://127.0.0.1:{port}/{name}");
 
                 await serve;
-                Assert.Equal(new byte[] { 7, 0xFF }, reader.FirmwareBuffer.Take(2));
+                return converted;
+            }
+        }
+
+        [Fact]
+        public async Task PackageIsDownloadedFromAnHttpAddress()
+        {
+            byte[] package = File.ReadAllBytes(ZipFile("pkg.izu", "LUM1.hxx", Xor(File.ReadAllBytes(HexFile("plain.hex", new byte[] { 7 })))));
+            var reader = new FirmwareExtHexRead(64);
+
+            Assert.True(await ConvertServed(reader, "pkg.izu", package));
+
+            Assert.Equal(new byte[] { 7, 0xFF }, reader.FirmwareBuffer.Take(2));
+        }
+
+        [Fact]
+        public async Task HexAndBinOverHttpReadAsFromDisk()
+        {
+            string bin = Path.Combine(dir, "fw.bin");
+            File.WriteAllBytes(bin, new byte[] { 4, 5, 6 });
+
+            foreach (string path in new[] { HexFile("fw.hex", new byte[] { 1, 2, 3 }, 0x10), bin })
+            {
+                var fromDisk = new FirmwareExtHexRead(64);
+                var served = new FirmwareExtHexRead(64);
+
+                Assert.True(await fromDisk.FirmwareFileConvert(path));
+                Assert.True(await ConvertServed(served, Path.GetFileName(path), File.ReadAllBytes(path)));
+
+                Assert.Equal(fromDisk.FirmwareBuffer, served.FirmwareBuffer);
+                Assert.Equal(fromDisk.EndAddress, served.EndAddress);
             }
         }
     }

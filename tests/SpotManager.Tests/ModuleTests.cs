@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SpotManager.BrilavikLink;
 using SpotManager.BrilavikLink.Devices;
@@ -87,6 +88,35 @@ namespace SpotManager.Tests
             finally
             {
                 BrilavikLinkModule.RefList = refList;
+            }
+        }
+
+        [Fact]
+        public void ConfigPropertyComparesWithTheDisplayValue()
+        {
+            BRILAVIKLinkDefinitions builtIn = BrilavikLinkDevices.BRILAVIKLinkDefinition;
+            List<int> refList = BrilavikLinkModule.RefList;
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, DeviceCatalogueFileTests.ScaledCatalogue);
+                Assert.True(BrilavikLinkDevices.ReadDeviceTypes(path));
+                BrilavikLinkModule.RefList = new List<int>() { 2 };
+                var module = new BrilavikLinkModule(BrilavikLinkDevices.GetDeviceTypeDef(0x06), 1);
+                module.ConfigSetByRef(2, 1.2m);
+                module.ClearDirtyConfig();
+
+                module.Config1 = 12;
+
+                Assert.Equal(120, module.ConfigParameters[1]);
+                Assert.Equal(12m, module.Config1);
+                Assert.True(module.IsDirtyByIndex(1));
+            }
+            finally
+            {
+                BrilavikLinkDevices.BRILAVIKLinkDefinition = builtIn;
+                BrilavikLinkModule.RefList = refList;
+                File.Delete(path);
             }
         }
 

@@ -884,7 +884,7 @@ namespace SpotManager.BrilavikLink
                 ConfigType configType = list.FirstOrDefault(mtl => mtl.RefID == refID);
                 if (configType != null)
                 {
-                    if (configType.ConfigItems == null)
+                    if (configType.ConfigItems == null || configType.ConfigItems.Count == 0)
                     {
                         if (configType.Divider != 0)
                         {
@@ -947,7 +947,7 @@ namespace SpotManager.BrilavikLink
                 if (configType != null)
                 {
                     decimal storeVal = ConvertValByType(data, configType.Type);
-                    if (configType.ConfigItems == null)
+                    if (configType.ConfigItems == null || configType.ConfigItems.Count == 0)
                     {
                         if (configType.Divider != 0)
                         {
@@ -970,14 +970,14 @@ namespace SpotManager.BrilavikLink
         /// </summary>
         public static byte[] GetConfigTypeStorageValue(int refID, decimal val)
         {
-            byte storeVal = (byte)val;
+            byte storeVal = (byte)(long)val;
             var list = BRILAVIKLinkDefinition.ConfigTypeRefs.ConfigTypeList;
             if (list != null)
             {
                 ConfigType configType = list.FirstOrDefault(mtl => mtl.RefID == refID);
                 if (configType != null)
                 {
-                    if (configType.ConfigItems == null)
+                    if (configType.ConfigItems == null || configType.ConfigItems.Count == 0)
                     {
                         if (configType.Divider != 0)
                         {
@@ -993,7 +993,7 @@ namespace SpotManager.BrilavikLink
                     return ConvertArrayByType(storeVal, configType.Type);
                 }
             }
-            return new byte[] { (byte)val };
+            return new byte[] { storeVal };
         }
 
         public static string GetDeviceTypeName(byte deviceTypeID)

@@ -88,10 +88,33 @@ namespace SpotManager.BrilavikLink
         }
 
         /// <summary>
-        /// Parsing into this type leaves it empty: no sequences, length 0, IsValid false.
+        /// Parses seq, length, one sequence and the checksum. The layout does not mark where a
+        /// sequence ends, so the first address takes every byte up to the checksum as its data.
+        /// IsValid is true when the checksum matches.
         /// </summary>
         public BrilavikLinkDmxFrame(byte[] bfr)
         {
+            // map frame parsed back to payload frame class
+            if (bfr != null && bfr.Length >= 5)
+            {
+                seqID = bfr[0];
+                length = bfr[1];
+
+                // length counts the bytes after itself: address, data and checksum
+                if (length >= 3 && bfr.Length >= 2 + length)
+                {
+                    DmxFrameSequence dfs = new DmxFrameSequence();
+                    dfs.Address = (ushort)((bfr[2] << 8) + bfr[3]);
+                    dfs.Data = new byte[length - 3];
+                    Array.Copy(bfr, 4, dfs.Data, 0, dfs.Data.Length);
+                    _dmxFrameSequences.Add(dfs);
+
+                    if (Checksum == bfr[1 + length])
+                    {
+                        isValid = true;
+                    }
+                }
+            }
         }
 
         public override string ToString()

@@ -610,7 +610,7 @@ namespace SpotManager.BrilavikLink
                 byte refId = (byte)RefList[idx];
                 if (deviceTypeRefToIndex.TryGetValue(refId, out int i))
                 {
-                    if (((decimal)configParameters[i] != value) && DeviceType.ConfigTypes != null)
+                    if ((ConfigGetterByRefList(idx) != value) && DeviceType.ConfigTypes != null)
                     {
                         ConfigSet(i, refId, BrilavikLinkDevices.GetConfigTypeStorageValue(refId, value));
                     }

@@ -255,13 +255,13 @@ namespace SpotManager.FileManagement
 				}
 				else if (fileName.EndsWith(".bin"))
 				{
-					firmware_buffer = File.ReadAllBytes(fileName);
+					firmware_buffer = nonEncryptFileBytes;
 					this.endAddress = (uint)firmware_buffer.Length;
 					return true;
 				}
 				else
 				{
-					myFile = new StreamReader(fileName);
+					myFile = new StreamReader(new MemoryStream(nonEncryptFileBytes));
 				}
 			}
 			catch (Exception e)
