@@ -168,8 +168,8 @@ namespace SpotManager.Tests
             var empty = new BrilavikLinkCodeFrame(BrilavikLinkDevices.DeviceTypes.MoodSpot1000L, 0x1234, null);
 
             Assert.Equal("%0112340102B5\r", frame.ToString());
-            Assert.Equal(BrilavikLinkDevices.DeviceTypes.Broadcast, empty.DeviceType);
-            Assert.Equal("%FF000000\r", empty.ToString());
+            Assert.Equal(BrilavikLinkDevices.DeviceTypes.MoodSpot1000L, empty.DeviceType);
+            Assert.Equal("%011234B8\r", empty.ToString());
         }
 
         [Fact]

@@ -128,6 +128,12 @@ namespace SpotManager.Tests
 
             Assert.Equal(new byte[] { 0, 2 }, data);
             Assert.Equal(2m, BrilavikLinkDevices.GetConfigTypeDisplayValueByDevType(1, data.ToArray(), twoChannel));
+
+            Add(new ConfigType(0x74, "Delay", "ms", "int", "", ""));
+            var wide = new DeviceTypeDef() { ConfigTypes = new List<ConfigTypeRef>() { new ConfigTypeRef(0, 0x74) } };
+            var wideData = new List<byte>() { 0xAA, 0xAA, 0xAA, 0xAA };
+            Assert.True(BrilavikLinkDevices.SetConfigTypeDisplayValueByDevType(0, wideData, -2, wide));
+            Assert.Equal(new byte[] { 0xFE, 0xFF, 0xFF, 0xFF }, wideData);
         }
 
         [Fact]
@@ -137,6 +143,7 @@ namespace SpotManager.Tests
             Assert.Equal((decimal)0x1234, BrilavikLinkDevices.ConvertValByType(new byte[] { 0x34, 0x12 }, "ushort"));
             Assert.Equal((decimal)0x3412, BrilavikLinkDevices.ConvertValByType(new byte[] { 0x34, 0x12 }, "ushort", false));
             Assert.Equal((decimal)0x80000001, BrilavikLinkDevices.ConvertValByType(new byte[] { 1, 0, 0, 0x80 }, "uint"));
+            Assert.Equal(-2m, BrilavikLinkDevices.ConvertValByType(new byte[] { 0xFE, 0xFF, 0xFF, 0xFF }, "int"));
             Assert.Equal(-1m, BrilavikLinkDevices.ConvertValByType(new byte[] { 0xFF }, "sbyte"));
             Assert.Equal((decimal)0x34, BrilavikLinkDevices.ConvertValByType(new byte[] { 0x34 }, "ushort"));
 
@@ -252,6 +259,7 @@ namespace SpotManager.Tests
             Assert.True(File.Exists(Path.Combine(dir, "1.tde")));
             Assert.True(File.Exists(Path.Combine(dir, "65.tde")));
             Assert.Contains("\"Name\":\"MoodSpot 1000L\"", File.ReadAllText(Path.Combine(dir, "1.tde")));
+            Assert.Contains("\"Name\":\"BRILAVIK-TwoChannel\"", File.ReadAllText(Path.Combine(dir, "4.tde")));
             Assert.Contains("\"Current\"", File.ReadAllText(Path.Combine(dir, "montypes.tde")));
             Assert.Contains("\"Current set\"", File.ReadAllText(Path.Combine(dir, "cfgtypes.tde")));
             Assert.Equal("{\"Version\":\"1.0\"}", File.ReadAllText(Path.Combine(dir, "version.tde")));

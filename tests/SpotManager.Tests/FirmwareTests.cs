@@ -126,6 +126,18 @@ namespace SpotManager.Tests
         }
 
         [Fact]
+        public void HexFileTakesOnlyDataRecords()
+        {
+            string path = Path.Combine(dir, "ext.hex");
+            File.WriteAllLines(path, new[] { ":0400000001020304F2", ":020000040000FA", ":00000001FF" });
+            var reader = new FirmwareHexRead(64);
+
+            Assert.True(reader.FirmwareFileConvert(path));
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF }, reader.FirmwareBuffer.Take(5));
+        }
+
+        [Fact]
         public void HexLineIsCheckedAndSplit()
         {
             var line = new FirmwareLineRead(":0400100001020304E2");
@@ -150,6 +162,16 @@ namespace SpotManager.Tests
             Assert.Equal(0x80u, reader.StartAddress);
             Assert.Equal(0xBFu, reader.EndAddress);
             Assert.Equal(data, reader.FirmwareBuffer.Skip(0x90).Take(40));
+        }
+
+        [Fact]
+        public void GeneratedHexFileAbove64KiBKeepsItsAddresses()
+        {
+            byte[] data = Enumerable.Range(0, 0x11000).Select(i => (byte)(i / 251)).ToArray();
+
+            byte[] buffer = FirmwareExtHexRead.HexStringConvert(File.ReadAllText(HexFile("big.hex", data, 0x20)));
+
+            Assert.Equal(data, buffer.Skip(0x20));
         }
 
         [Fact]

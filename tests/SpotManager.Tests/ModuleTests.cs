@@ -173,6 +173,10 @@ namespace SpotManager.Tests
             Assert.Equal(0x0702, module.DmxFailNormalDeviceType);
             module.DmxFailPowerUpDeviceType = 0x0700;
             Assert.False(module.DmxFailPowerUpIsDirty);
+            var seen = new List<int>();
+            module.PropertyChanged += (sender, e) => { if (e.PropertyName == "DmxFailNormalDeviceType") seen.Add(module.DmxFailNormalDeviceType); };
+            module.DmxFail = 0x30;
+            Assert.Equal(new[] { 0x0703 }, seen);
 
             module.ModuleText = "Hall";
             module.ModuleTextIsDirty = false;

@@ -102,6 +102,8 @@ namespace SpotManager.Tests
             var item = new Tracked();
             TrackingNotifyPropertyChange.ClearChanges();
 
+            item.Name = null;
+            Assert.False(TrackingNotifyPropertyChange.Changes);
             item.Level = 5;
             Assert.True(item.HasChanges());
             Assert.NotNull(TrackingNotifyPropertyChange.SessionID);

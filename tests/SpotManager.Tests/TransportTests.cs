@@ -93,6 +93,21 @@ namespace SpotManager.Tests
         }
 
         [Fact]
+        public async Task MismatchThenSilenceLeavesTheModuleNotOk()
+        {
+            // Only the first try is answered, with another command.
+            transport.MasterLinkMonitor_Event += (sender, e) =>
+            {
+                if (!e.Rx && e.Retry == 0)
+                    bus.Deliver(BrilavikLinkCommands.Response_Null(0x01, e.BrilavikLinkCmdFrame.SeqID, 0x999).ToString());
+            };
+            var module = new BrilavikLinkModule(BrilavikLinkDevices.GetDeviceTypeDef(0x01), 0x999);
+
+            Assert.Null(await transport.SendUnicast(BrilavikLinkCommands.Request_Monitor(0x01, 0x999), module));
+            Assert.False(module.ComOK);
+        }
+
+        [Fact]
         public async Task BroadcastsAreWrittenAndGetNoReply()
         {
             BrilavikLinkCmdFrame broadcast = BrilavikLinkCommands.Request_LockBaudRate(0xFF, BrilavikLinkCommands.Lock_Baudrate.Lock);

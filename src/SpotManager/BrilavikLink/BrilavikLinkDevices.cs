@@ -772,13 +772,13 @@ namespace SpotManager.BrilavikLink
             else if (type == "int")
             {
                 // This length is used by SetConfigTypeDisplayValueByDevType when it writes into
-                // device data. ConvertValByType and ConvertArrayByType both treat "int" as 4
+                // device data. ConvertValByType and ConvertArrayByType also treat "int" as 4
                 // bytes.
-                return 2;
+                return 4;
             }
             else if (type == "uint")
             {
-                return 2;
+                return 4;
             }
 
             return 1;
@@ -1197,11 +1197,11 @@ namespace SpotManager.BrilavikLink
             // omit those keys.
             jsonSettings.NullValueHandling = NullValueHandling.Ignore;
 
-            foreach (var entry in list)
+            foreach (var entry in list.GroupBy(g => g.DeviceTypeID).Select(s => s.First()))
             {
                 var rawText = JsonConvert.SerializeObject(entry, Newtonsoft.Json.Formatting.None, jsonSettings);
-                // Each device type goes to its own file named after its numeric ID. A later entry
-                // with the same ID overwrites the earlier one.
+                // Each device type goes to its own file named after its numeric ID. Of entries
+                // with the same ID only the first is written, the one that lookups find.
                 File.WriteAllText(Path.Combine(path, $"{entry.DeviceTypeID}.tde"), rawText);
             }
 

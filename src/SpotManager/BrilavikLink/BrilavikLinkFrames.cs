@@ -231,13 +231,13 @@ namespace SpotManager.BrilavikLink
 
         public BrilavikLinkCodeFrame(BrilavikLinkDevices.DeviceTypes deviceType, ushort address, byte[] data)
         {
-            // With null data nothing is stored, leaving a Broadcast frame to address 0 with no
-            // data, whatever arguments were given.
+            this.deviceType = deviceType;
+            this.address = address;
+
+            // With null data the frame carries no data bytes.
             if (data == null)
                 return;
 
-            this.deviceType = deviceType;
-            this.address = address;
             this.data = data;
         }
         public override string ToString()

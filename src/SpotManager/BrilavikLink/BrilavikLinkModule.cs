@@ -983,9 +983,9 @@ namespace SpotManager.BrilavikLink
             {
                 if (dmxFail != value)
                 {
+                    dmxFail = value;
                     NotifyPropertyChanged("DmxFailPowerUpDeviceType");
                     NotifyPropertyChanged("DmxFailNormalDeviceType");
-                    dmxFail = value;
                 }
             }
         }

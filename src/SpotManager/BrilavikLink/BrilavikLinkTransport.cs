@@ -447,6 +447,7 @@ namespace SpotManager.BrilavikLink
                                 // Could be that a module is returning frames not asked for
                             }
                             reponseCmdFrame = null;
+                            replyOK = false;
 
                             writeBytes = await Write(requestCmdFrame, i);
 

@@ -51,9 +51,19 @@ namespace SpotManager.FileManagement
 			try
 			{
 				List<string> lines = new List<string>();
+				int segment = 0;
 
 				for (int i = 0; i < data.Length; i += 16)
 				{
+					// Past each 64 KiB an extended segment address record gives the upper address bits.
+					if ((i + start_address) >> 16 != segment)
+					{
+						segment = (i + start_address) >> 16;
+						byte[] record = { 2, 0, 0, 2, (byte)(segment << 4), 0, 0 };
+						record[6] = (byte)(0x100 - record.Sum(b => b));
+						lines.Add(":" + BitConverter.ToString(record).Replace("-", ""));
+					}
+
 					byte[] dataSubset = data.Skip(i).Take(16).ToArray();
 					byte[] line = new byte[dataSubset.Length + 5];
 					ushort line_address = (ushort)(i + start_address);

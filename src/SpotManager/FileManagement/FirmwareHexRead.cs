@@ -87,7 +87,7 @@ namespace SpotManager.FileManagement
 
 					if (fileLine.IsValid)
 					{
-						if (fileLine.Address + fileLine.Length <= buffer.Length && fileLine.Length > 0)
+						if (fileLine.RecordType == FirmwareLineRead.RecordTypes.Data && fileLine.Address + fileLine.Length <= buffer.Length && fileLine.Length > 0)
 						{
 							Buffer.BlockCopy(fileLine.Data, 0, buffer, fileLine.Address, fileLine.Length);
 

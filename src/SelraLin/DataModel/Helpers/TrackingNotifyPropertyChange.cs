@@ -75,8 +75,9 @@ namespace SelraLin.DataModel.Helpers
 
         protected bool SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
-            // Compared from both sides so Equals is never called on a null reference.
-            if ((field != null && field.Equals(value)) || (value != null && value.Equals(field))) return false;
+            // Compared from both sides so Equals is never called on a null reference; two nulls
+            // are equal.
+            if ((field == null && value == null) || (field != null && field.Equals(value)) || (value != null && value.Equals(field))) return false;
 
             if (!_dontTrackChanges)
                 if (GlobalTrackChanges)
@@ -137,7 +138,7 @@ namespace SelraLin.DataModel.Helpers
         /// </summary>
         protected bool SetFieldRaw<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
-            if ((field != null && field.Equals(value)) || (value != null && value.Equals(field))) return false;
+            if ((field == null && value == null) || (field != null && field.Equals(value)) || (value != null && value.Equals(field))) return false;
 
             field = value;
             OnPropertyChanged(propertyName);
@@ -267,6 +268,7 @@ namespace SelraLin.DataModel.Helpers
 
                     d.Action.Invoke();
                     _undoActions.Remove(d);
+                    if (_undoActions.Count == 0) OnGlobalPropertyChanged("Undo");
                 }
             }
         }
