@@ -231,13 +231,9 @@ namespace SpotManager.BrilavikLink
 
         public BrilavikLinkCodeFrame(BrilavikLinkDevices.DeviceTypes deviceType, ushort address, byte[] data)
         {
+            // With null data the frame carries no data bytes.
             this.deviceType = deviceType;
             this.address = address;
-
-            // With null data the frame carries no data bytes.
-            if (data == null)
-                return;
-
             this.data = data;
         }
         public override string ToString()

@@ -55,10 +55,12 @@ namespace SpotManager.FileManagement
 
 				for (int i = 0; i < data.Length; i += 16)
 				{
+					int address = i + start_address;
+
 					// Past each 64 KiB an extended segment address record gives the upper address bits.
-					if ((i + start_address) >> 16 != segment)
+					if (address >> 16 != segment)
 					{
-						segment = (i + start_address) >> 16;
+						segment = address >> 16;
 						byte[] record = { 2, 0, 0, 2, (byte)(segment << 4), 0, 0 };
 						record[6] = (byte)(0x100 - record.Sum(b => b));
 						lines.Add(":" + BitConverter.ToString(record).Replace("-", ""));
@@ -66,7 +68,7 @@ namespace SpotManager.FileManagement
 
 					byte[] dataSubset = data.Skip(i).Take(16).ToArray();
 					byte[] line = new byte[dataSubset.Length + 5];
-					ushort line_address = (ushort)(i + start_address);
+					ushort line_address = (ushort)address;
 
 					line[0] = (byte)dataSubset.Length;
 					line[1] = (byte)(line_address / 256);
