@@ -285,8 +285,8 @@ namespace SpotManager.FileManagement
 			int buffer_length = 1024 * 1024;
 			var buffer = Enumerable.Repeat<byte>(0xFF, buffer_length).ToArray();
 
-			int startAddress = 0;
-			int endAddress = buffer_length;
+			int startAddress = buffer_length;
+			int endAddress = 0;
 			int offset = 0;
 
 			string s_data;
@@ -313,11 +313,11 @@ namespace SpotManager.FileManagement
 							{
 								Buffer.BlockCopy(fileLine.Data, 0, buffer, address, fileLine.Length);
 
-								if (endAddress > address)
-									endAddress = address;
+								if (startAddress > address)
+									startAddress = address;
 
-								if (startAddress < address + fileLine.Length)
-									startAddress = address + fileLine.Length;
+								if (endAddress < address + fileLine.Length)
+									endAddress = address + fileLine.Length;
 
 								hasBytes = true;
 							}
@@ -344,8 +344,8 @@ namespace SpotManager.FileManagement
 
 			if (hasBytes)
 			{
-				this.startAddress = (uint)((endAddress / pageSize) * pageSize);
-				this.endAddress = (uint)((((startAddress - 1) / pageSize + 1) * pageSize) - 1);
+				this.startAddress = (uint)((startAddress / pageSize) * pageSize);
+				this.endAddress = (uint)((((endAddress - 1) / pageSize + 1) * pageSize) - 1);
 
 				firmware_buffer = new byte[this.endAddress + 1];
 

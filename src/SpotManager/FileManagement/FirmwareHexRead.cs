@@ -75,8 +75,8 @@ namespace SpotManager.FileManagement
 				int buffer_length = 1024 * 64;
 				var buffer = Enumerable.Repeat<byte>(0xFF, buffer_length).ToArray();
 
-				int startAddress = 0;
-				int endAddress = buffer_length;
+				int startAddress = buffer_length;
+				int endAddress = 0;
 				string s_data;
 
 				while ((s_data = myFile.ReadLine()) != null)
@@ -91,11 +91,11 @@ namespace SpotManager.FileManagement
 						{
 							Buffer.BlockCopy(fileLine.Data, 0, buffer, fileLine.Address, fileLine.Length);
 
-							if (endAddress > fileLine.Address)
-								endAddress = fileLine.Address;
+							if (startAddress > fileLine.Address)
+								startAddress = fileLine.Address;
 
-							if (startAddress < fileLine.Address + fileLine.Length)
-								startAddress = fileLine.Address + fileLine.Length;
+							if (endAddress < fileLine.Address + fileLine.Length)
+								endAddress = fileLine.Address + fileLine.Length;
 
 							hasBytes = true;
 						}
@@ -114,14 +114,14 @@ namespace SpotManager.FileManagement
 
 				if (hasBytes)
 				{
-					this.startAddress = (ushort)((endAddress / pageSize) * pageSize);
+					this.startAddress = (ushort)((startAddress / pageSize) * pageSize);
 					if (addCrc)
 					{
 						this.endAddress = 0x7FFF;
 					}
 					else
 					{
-						this.endAddress = (ushort)((((startAddress - 1) / pageSize + 1) * pageSize) - 1);
+						this.endAddress = (ushort)((((endAddress - 1) / pageSize + 1) * pageSize) - 1);
 					}
 
 					firmware_buffer = new byte[this.endAddress + 1];
