@@ -34,7 +34,7 @@ namespace SpotManager.BrilavikLink
         private bool isResponse = false;
         private bool isValid = false;
         private bool isEncrypted = false;
-        private byte deviceType = 0xFF;
+        private byte deviceType = (byte)BrilavikLinkDevices.DeviceTypes.Broadcast;
         private byte seqID = 1;
         #endregion
 

@@ -1007,7 +1007,7 @@ namespace SpotManager.BrilavikLink
                     // An ID with the high bit set, one that matches no direct entry, is looked up
                     // as a groupcast of the base type (ID minus 128) and shown with the "GC_"
                     // prefix. For example, 0x81 shows as "GC_MoodSpot 1000L".
-                    dt = BRILAVIKLinkDefinition.DeviceTypes.FirstOrDefault(dtd => (dtd.DeviceTypeID + 128) == deviceTypeID);
+                    dt = BRILAVIKLinkDefinition.DeviceTypes.FirstOrDefault(dtd => (dtd.DeviceTypeID + (int)DeviceTypes.GroupCastMin) == deviceTypeID);
                     if (dt == null)
                     {
                         // For IDs not in the catalogue, the name comes from the enum. An undefined

@@ -1362,7 +1362,7 @@ namespace SpotManager.BrilavikLink
             get => broadcastDeviceTypes;
         }
 
-        private List<byte> broadcastDeviceTypes = new List<byte>() { 0xFF };
+        private List<byte> broadcastDeviceTypes = new List<byte>() { (byte)BrilavikLinkDevices.DeviceTypes.Broadcast };
 
 
         private int upLinkDisable;

@@ -218,7 +218,7 @@ namespace SpotManager.BrilavikLink
                             // next '@'.
                             dataCnt = -1;
                         }
-                        else if (dataCnt >= 280)
+                        else if (dataCnt >= BrilavikLinkCmdFrame.CmdMaxCharLength)
                         {
                             dataCnt = -1;
                         }
@@ -431,7 +431,7 @@ namespace SpotManager.BrilavikLink
                 {
                     // Device types below 128 flag the module as updating for the duration of the
                     // exchange; the finally block clears the flag.
-                    if(requestCmdFrame.DeviceType < 128 && module != null)
+                    if(requestCmdFrame.DeviceType < (byte)BrilavikLinkDevices.DeviceTypes.GroupCastMin && module != null)
                         module.IsUpdating = true;
 
                     for (int i = 0; i < 3; i++)
@@ -501,7 +501,7 @@ namespace SpotManager.BrilavikLink
                 }
                 finally
                 {
-                    if (requestCmdFrame.DeviceType < 128 && module != null)
+                    if (requestCmdFrame.DeviceType < (byte)BrilavikLinkDevices.DeviceTypes.GroupCastMin && module != null)
                         module.IsUpdating = false;
 
                     semaphore.Release();

@@ -55,7 +55,7 @@ namespace SpotManager.Export
 			ComTxToFile = false;
 			BroadcastTypes = false;
 			NetworkSupport = true;
-			UserType = "Basic";
+			UserType = BrilavikOptions.UserTypeBasic;
 			TraceLog = false;
 			ShowHidden = false;
 			SerialWrite = 0;

@@ -484,7 +484,7 @@ namespace SpotManager.BrilavikLink.Devices
                     }
                     else
                     {
-                        return (byte)(DeviceTypeID + 128);
+                        return (byte)(DeviceTypeID + (int)BrilavikLinkDevices.DeviceTypes.GroupCastMin);
                     }
                 }
                 return deviceTypeGroupID;
@@ -554,7 +554,7 @@ namespace SpotManager.BrilavikLink.Devices
             {
                 // ID ranges: up to 64 is level 2, 65..96 is free, 97..112 is level 1, 113..124 is
                 // level 0. IDs above 124 fall in none of them.
-                return DeviceTypeID > 112 && DeviceTypeID <= 124;
+                return DeviceTypeID > (ushort)BrilavikLinkDevices.DeviceTypes.Level1Max && DeviceTypeID <= (ushort)BrilavikLinkDevices.DeviceTypes.Level0Max;
             }
         }
 
@@ -564,7 +564,7 @@ namespace SpotManager.BrilavikLink.Devices
         {
             get
             {
-                return DeviceTypeID > 96 && DeviceTypeID <= 112;
+                return DeviceTypeID > (ushort)BrilavikLinkDevices.DeviceTypes.LevelFreeMax && DeviceTypeID <= (ushort)BrilavikLinkDevices.DeviceTypes.Level1Max;
             }
         }
 
@@ -574,7 +574,7 @@ namespace SpotManager.BrilavikLink.Devices
         {
             get
             {
-                return DeviceTypeID <= 64;
+                return DeviceTypeID <= (ushort)BrilavikLinkDevices.DeviceTypes.Level2Max;
             }
         }
 
@@ -584,7 +584,7 @@ namespace SpotManager.BrilavikLink.Devices
         {
             get
             {
-                return DeviceTypeID > 64 && DeviceTypeID <= 96;
+                return DeviceTypeID > (ushort)BrilavikLinkDevices.DeviceTypes.Level2Max && DeviceTypeID <= (ushort)BrilavikLinkDevices.DeviceTypes.LevelFreeMax;
             }
         }
 
