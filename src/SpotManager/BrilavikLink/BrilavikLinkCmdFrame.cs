@@ -122,7 +122,7 @@ namespace SpotManager.BrilavikLink
             get
             {
                 // Compute the checksum
-                byte Check = (byte)(0xFF - seqID - deviceType - (byte)(int)command);
+                byte Check = (byte)(0xFF - seqID - deviceType - (byte)command);
                 if (deviceID != null)
                 {
                     Check -= (byte)(deviceID >> 24);
@@ -157,9 +157,9 @@ namespace SpotManager.BrilavikLink
                         if (isEncrypted)
                         {
                             if ((i % 2) == 1)
-                                arg ^= (byte)(key0 + (byte)i + 1);
+                                arg ^= (byte)(key0 + i + 1);
                             else
-                                arg ^= (byte)(key1 + (byte)i + 1);
+                                arg ^= (byte)(key1 + i + 1);
                         }
                         Check -= arg;
                     }
@@ -190,7 +190,7 @@ namespace SpotManager.BrilavikLink
             // at the end. The length field is the data count, written before any masking.
             string toText = (IsResponse ? ((char)CmdStartRspByte) : ((char)CmdStartReqByte)).ToString();
             toText += seqID.ToString("X2");
-            toText += ((byte)deviceType).ToString("X2");
+            toText += deviceType.ToString("X2");
             if (deviceID != null)
             {
                 toText += ((byte)(deviceID >> 24)).ToString("X2");
@@ -202,7 +202,7 @@ namespace SpotManager.BrilavikLink
             {
                 toText += "00000000";
             }
-            toText += ((byte)(int)command).ToString("X2");
+            toText += ((byte)command).ToString("X2");
 
             // Check arguments
             toText += args != null ? args.Length.ToString("X2") : "00";
@@ -224,9 +224,9 @@ namespace SpotManager.BrilavikLink
                     if (isEncrypted)
                     {
                         if ((i % 2) == 1)
-                            arg ^= (byte)(key0 + (byte)i + 1);
+                            arg ^= (byte)(key0 + i + 1);
                         else
-                            arg ^= (byte)(key1 + (byte)i + 1);
+                            arg ^= (byte)(key1 + i + 1);
                     }
                     toText += arg.ToString("X2");
                 }

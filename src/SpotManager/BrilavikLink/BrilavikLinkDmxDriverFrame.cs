@@ -135,7 +135,7 @@ namespace SpotManager.BrilavikLink
                 if (dmxChannels == 0)
                     dmxChannels = 64;
 
-                deviceID = (((uint)bfr[2]) << 24) + (((uint)bfr[3]) << 16) + (((uint)bfr[4]) << 8) + (((uint)bfr[5]));
+                deviceID = (((uint)bfr[2]) << 24) + (((uint)bfr[3]) << 16) + (((uint)bfr[4]) << 8) + bfr[5];
 
                 // The buffer must hold 6 header bytes, the channel bytes and the checksum byte, so
                 // with 64 channels it needs at least 71 bytes.

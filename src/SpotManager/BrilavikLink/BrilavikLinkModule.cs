@@ -349,7 +349,7 @@ namespace SpotManager.BrilavikLink
             }
         }
 
-        protected BrilavikDeviceVersion protocolVersion = new BrilavikDeviceVersion((byte)1, (byte)0);
+        protected BrilavikDeviceVersion protocolVersion = new BrilavikDeviceVersion(1, 0);
         public BrilavikDeviceVersion ProtocolVersion
         {
             get { return protocolVersion; }

@@ -183,7 +183,7 @@ namespace SpotManager.FileManagement
 			byte[] nonEncryptFileBytes = null;
 			try
 			{
-				if (fileName.ToString().StartsWith("http"))
+				if (fileName.StartsWith("http"))
 				{
 					using (WebClient webClient = new WebClient())
 						nonEncryptFileBytes = await webClient.DownloadDataTaskAsync(fileName);

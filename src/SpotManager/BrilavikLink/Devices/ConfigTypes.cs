@@ -116,7 +116,7 @@ namespace SpotManager.BrilavikLink.Devices
         public ConfigTypeItem(string name, byte value)
         {
             Name = name;
-            Value = (decimal)value;
+            Value = value;
         }
 
 
