@@ -1205,12 +1205,12 @@ namespace SpotManager.BrilavikLink
                 File.WriteAllText(Path.Combine(path, $"{entry.DeviceTypeID}.tde"), rawText);
             }
 
-            var rawText2 = JsonConvert.SerializeObject(BRILAVIKLinkDefinition.MonitorTypeRefs, Newtonsoft.Json.Formatting.None, jsonSettings);
-            File.WriteAllText(Path.Combine(path, $"montypes.tde"), rawText2);
+            var monitorTypesText = JsonConvert.SerializeObject(BRILAVIKLinkDefinition.MonitorTypeRefs, Newtonsoft.Json.Formatting.None, jsonSettings);
+            File.WriteAllText(Path.Combine(path, $"montypes.tde"), monitorTypesText);
 
-            var rawText3 = JsonConvert.SerializeObject(BRILAVIKLinkDefinition.ConfigTypeRefs, Newtonsoft.Json.Formatting.None,
+            var configTypesText = JsonConvert.SerializeObject(BRILAVIKLinkDefinition.ConfigTypeRefs, Newtonsoft.Json.Formatting.None,
                 jsonSettings);
-            File.WriteAllText(Path.Combine(path, $"cfgtypes.tde"), rawText3);
+            File.WriteAllText(Path.Combine(path, $"cfgtypes.tde"), configTypesText);
 
             // The version text is inserted as is, without JSON escaping.
             File.WriteAllText(Path.Combine(path, $"version.tde"), "{\"Version\":\"" + BRILAVIKLinkDefinition.Version + "\"}" );

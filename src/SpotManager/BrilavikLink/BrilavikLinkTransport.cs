@@ -421,12 +421,10 @@ namespace SpotManager.BrilavikLink
         {
             int writeBytes = 0;
             bool replyOK = false;
-            BrilavikLinkCmdFrame reponseCmdFrame = null;
+            BrilavikLinkCmdFrame responseCmdFrame = null;
 
             if (await semaphore.WaitAsync(5000))
             {
-                reponseCmdFrame = null;
-
                 try
                 {
                     // Device types below 128 flag the module as updating for the duration of the
@@ -443,10 +441,10 @@ namespace SpotManager.BrilavikLink
                             cmdReceivedEvent.Reset();
                             while (!cmdQueue.IsEmpty)
                             {
-                                cmdQueue.TryDequeue(out reponseCmdFrame);
+                                cmdQueue.TryDequeue(out responseCmdFrame);
                                 // Could be that a module is returning frames not asked for
                             }
-                            reponseCmdFrame = null;
+                            responseCmdFrame = null;
                             replyOK = false;
 
                             writeBytes = await Write(requestCmdFrame, i);
@@ -459,13 +457,13 @@ namespace SpotManager.BrilavikLink
                                 // ms) + extraWaitTimeMs.
                                 if (cmdReceivedEvent.WaitOne(rt)) // ResponseTimeout
                                 {
-                                    replyOK = cmdQueue.TryDequeue(out reponseCmdFrame);
+                                    replyOK = cmdQueue.TryDequeue(out responseCmdFrame);
                                     if (replyOK)
                                     {
                                         // Device type 0 in the request matches a reply of any
                                         // type, but ID and command must always match.
-                                        if ((requestCmdFrame.DeviceType == 0 || reponseCmdFrame.DeviceType == requestCmdFrame.DeviceType)
-                                            && reponseCmdFrame.DeviceID == requestCmdFrame.DeviceID && reponseCmdFrame.Command == requestCmdFrame.Command)
+                                        if ((requestCmdFrame.DeviceType == 0 || responseCmdFrame.DeviceType == requestCmdFrame.DeviceType)
+                                            && responseCmdFrame.DeviceID == requestCmdFrame.DeviceID && responseCmdFrame.Command == requestCmdFrame.Command)
                                         {
                                             module?.SetComQuality(true);
                                             await Task.Delay(2);
@@ -508,7 +506,7 @@ namespace SpotManager.BrilavikLink
                 }
             }
 
-            return reponseCmdFrame;
+            return responseCmdFrame;
         }
 
         /// <summary>
@@ -518,8 +516,7 @@ namespace SpotManager.BrilavikLink
         public async Task<BrilavikLinkCmdFrame> SendSpecialcast(BrilavikLinkCmdFrame reqeustCmdFrame)
         {
             int writeBytes = 0;
-            BrilavikLinkCmdFrame reponseCmdFrame = null;
-            reponseCmdFrame = null;
+            BrilavikLinkCmdFrame responseCmdFrame = null;
 
             try
             {
@@ -532,10 +529,10 @@ namespace SpotManager.BrilavikLink
                             cmdReceivedEvent.Reset();
                             while (!cmdQueue.IsEmpty)
                             {
-                                cmdQueue.TryDequeue(out reponseCmdFrame);
+                                cmdQueue.TryDequeue(out responseCmdFrame);
                                 // Could be that a module is returning frames not asked for
                             }
-                            reponseCmdFrame = null;
+                            responseCmdFrame = null;
 
                             writeBytes = await Write(reqeustCmdFrame);
 
@@ -543,7 +540,7 @@ namespace SpotManager.BrilavikLink
                             {
                                 if (cmdReceivedEvent.WaitOne(responseTimeout + 400 + writeBytes * 10000 / this.iCom.BaudRate)) // ResponseTimeout
                                 {
-                                    cmdQueue.TryDequeue(out reponseCmdFrame);
+                                    cmdQueue.TryDequeue(out responseCmdFrame);
                                     await Task.Delay(5);
                                 }
                             }
@@ -560,7 +557,7 @@ namespace SpotManager.BrilavikLink
                 Log.Instance.LogError("SendSpecialcast error: " + exc.Message);
             }
 
-            return reponseCmdFrame;
+            return responseCmdFrame;
         }
 
         /// <summary>

@@ -71,8 +71,8 @@ namespace SelraLin.DataModel.Helpers
             {
                 if (DelayedProperties.Count > 0)
                 {
-                    foreach (string point in DelayedProperties)
-                        OnPropertyChanged(point);
+                    foreach (string propertyName in DelayedProperties)
+                        OnPropertyChanged(propertyName);
                     DelayedProperties.Clear();
                 }
             }

@@ -107,7 +107,6 @@ namespace SelraLin.DataModel.Helpers
                     if (!_undoExecuting)
                     {
                         var fieldHold = field;
-                        var classObject = this;
 
                         _undoActions.Add(new UndoAction()
                         {
@@ -115,7 +114,7 @@ namespace SelraLin.DataModel.Helpers
                             Action = new Action(() =>
                             {
                                 _undoExecuting = true; // we don't want the undo to be able to undo
-                                classObject.GetType().GetProperty(propertyName).SetValue(classObject, fieldHold, null);
+                                GetType().GetProperty(propertyName).SetValue(this, fieldHold, null);
                                 _undoExecuting = false;
                             })
                         });
