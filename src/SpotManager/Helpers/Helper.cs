@@ -4,7 +4,7 @@ using SpotManager.Logging;
 
 namespace SpotManager.Helpers
 {
-	public class Helper : object
+	public class Helper
 	{
 		public static byte[] HexToByteArray(string hex)
 		{
